@@ -13,7 +13,6 @@ using log4net.Repository;
 using Brarovo.Common;
 using Brarovo.Data;
 using Brarovo.Framework.Common;
-using Brarovo.Framework.WindowsServices;
 using Brarovo.Framework.Xml;
 using Brarovo.Integration.RKeeper.Properties;
 using Brarovo.IntegrationPlugin;

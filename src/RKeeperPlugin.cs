@@ -6,7 +6,6 @@ using System.Threading;
 using Brarovo.Common;
 using Brarovo.Data;
 using Brarovo.Framework.Common;
-using Brarovo.Framework.Config;
 using Brarovo.IntegrationPlugin;
 using Brarovo.Transfer;
 using System.IO;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Brarovo.Data;
 using Brarovo.Framework.Common;
-using Brarovo.Framework.Common.Settings;
 using Brarovo.Framework.Common.XmlSerialization;
 using Brarovo.IntegrationPlugin;
 using Brarovo.StoreHouseInterface;
@@ -12,9 +11,7 @@ using System.Threading;
 using System.IO;
 using System.Xml;
 using Brarovo.Common;
-using Brarovo.Framework.Services.Tasks;
 using System.Text;
-using Brarovo.UI.Common.BackgroundTask;
 using Brarovo.StoreHouseInterface.Sales;
 
 namespace Brarovo.Integration.RKeeper

@@ -1,0 +1,8 @@
+using DevExpress.XtraEditors;
+
+namespace Brarovo.Integration.RKeeper
+{
+    public class SettingsControl : XtraUserControl
+    {
+    }
+}
