@@ -236,7 +236,7 @@ namespace Brarovo.Integration.RKeeper
                             .Where(i => i.DocumentDate >= pluginSettings.StartImportData)
                             .ToList()
                             .Select(h => new { h, number = GetDocumentNumber(h) })
-                            .Where(e => !rmsDocs.ContainsKey(e.number))
+                            .Where(e => !rmsDocs.ContainsKey(e.number) && !toIgnore.Contains(e.number))
                             .Select(e => (InvoiceHeader)e.h));
                     }
 
@@ -263,7 +263,7 @@ namespace Brarovo.Integration.RKeeper
             {
                 var res = DoImportInvoce(task);
 
-                if (!res)
+                if (res)
                     fail = true;
             }
 
