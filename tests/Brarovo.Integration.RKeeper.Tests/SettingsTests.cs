@@ -1,7 +1,9 @@
 using System;
+using System.Windows.Forms;
 using System.Xml;
 using Brarovo.Framework.Common;
 using Brarovo.IntegrationPlugin;
+using DevExpress.XtraEditors;
 using Xunit;
 
 namespace Brarovo.Integration.RKeeper.Tests
@@ -32,6 +34,17 @@ namespace Brarovo.Integration.RKeeper.Tests
                 Assert.Equal(p.GetValue(plugin.Settings), p.GetValue(reloaded.Settings));
             }
             Assert.Throws<BrarovoException>(() => ((IPlugin)Activator.CreateInstance(pluginType, true)).LoadSettings("<settings serverAddress=\"http://localhost:8080/\" />"));
+        }
+
+        [Theory]
+        [InlineData(typeof(SalesWatcherPlugin))]
+        public void TheHostCanCreateTheControlPanel(Type pluginType)
+        {
+            var panelType = ((IPlugin)Activator.CreateInstance(pluginType, true)).GetControlPanelType();
+            using (var panel = (Control)Activator.CreateInstance(panelType))
+            {
+                Assert.IsAssignableFrom<XtraUserControl>(panel);
+            }
         }
     }
 }
