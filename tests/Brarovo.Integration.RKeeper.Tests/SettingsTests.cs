@@ -38,6 +38,7 @@ namespace Brarovo.Integration.RKeeper.Tests
 
         [Theory]
         [InlineData(typeof(SalesWatcherPlugin))]
+        [InlineData(typeof(RKeeperPlugin))]
         public void TheHostCanCreateTheControlPanel(Type pluginType)
         {
             var panelType = ((IPlugin)Activator.CreateInstance(pluginType, true)).GetControlPanelType();

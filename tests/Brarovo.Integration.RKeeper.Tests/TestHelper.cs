@@ -1,8 +1,11 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using Brarovo.IntegrationPlugin;
+using log4net.Appender;
+using log4net.Config;
 using Xunit;
 
 // The plug-ins share a process-wide lock, the stand-in RMS server and log4net: one test at a time.
@@ -12,6 +15,18 @@ namespace Brarovo.Integration.RKeeper.Tests
 {
     internal static class TestHelper
     {
+        private static readonly MemoryAppender LogEvents = new MemoryAppender();
+
+        static TestHelper()
+        {
+            BasicConfigurator.Configure(LogEvents);
+        }
+
+        public static bool Logged(string text)
+        {
+            return LogEvents.GetEvents().Any(e => e.RenderedMessage.Contains(text));
+        }
+
         public static string NewFolder()
         {
             var folder = Path.Combine(Path.GetTempPath(), "rkeeper-tests", Guid.NewGuid().ToString("N"));
