@@ -42,7 +42,6 @@ namespace Brarovo.Framework.Common
         public enum ShareType
         {
             Disk = 0,
-            PrintQueue = 1,
         }
 
         public enum MethodStatus
