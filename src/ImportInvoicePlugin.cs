@@ -22,7 +22,7 @@ namespace Brarovo.Integration.RKeeper
 {
     class ImportInvoicePlugin : BaseIntegrationPlugin
     {
-        private static ILog protocolLog;
+        private ILog protocolLog;
         private const string DISPLAY_NAME = "Загрузка накладных из StoreHouse";
 
         private ImportInvoicePluginSettings pluginSettings = new ImportInvoicePluginSettings();
@@ -274,7 +274,7 @@ namespace Brarovo.Integration.RKeeper
             }
 
 
-            if (!fail)
+            if (!fail || errorCount == 0)
                 errorCount = pluginSettings.ErrorCount;
 
             SaveUnprocessed();
@@ -341,7 +341,7 @@ namespace Brarovo.Integration.RKeeper
                         using (var streamReader = new StreamReader(fs))
                         {
                             var unprocessedList = (List<string>)unprocessedInfoSerializer.Deserialize(streamReader);
-                            toIgnore.AddRange(unprocessedList);
+                            toIgnore.AddRange(unprocessedList.Except(toIgnore));
                         }
                     }
                 }
@@ -367,7 +367,7 @@ namespace Brarovo.Integration.RKeeper
             }
         }
 
-        private static void InitProtocolLog(string path, int id)
+        private void InitProtocolLog(string path, int id)
         {
             var fileAppender = new FileAppender
             {
@@ -379,7 +379,9 @@ namespace Brarovo.Integration.RKeeper
             fileAppender.Layout = new PatternLayout("[%d] %5p [%t] (%M@%F:%L) - %m%n");
             fileAppender.ActivateOptions();
 
-            var logRepository = LogManager.CreateRepository("ProtocolLogRepository");
+            var repositoryName = $"ProtocolLogRepository-{id}";
+            var logRepository = LogManager.GetAllRepositories().FirstOrDefault(r => r.Name == repositoryName) ?? LogManager.CreateRepository(repositoryName);
+            logRepository.ResetConfiguration();
             BasicConfigurator.Configure(logRepository, fileAppender);
 
             protocolLog = LogManager.GetLogger(logRepository.Name, "ProtocolLogLog");

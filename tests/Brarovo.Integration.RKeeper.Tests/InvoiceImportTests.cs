@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Brarovo.Integration.RKeeper.Tests
 {
-    // log4net's protocol repository can be made once a process: one started plug-in serves the tests.
+    // One started plug-in serves the tests.
     public class InvoicePluginFixture : IDisposable
     {
         public const int Id = 41;
@@ -93,16 +93,56 @@ namespace Brarovo.Integration.RKeeper.Tests
                 "21;IN;03.12.2026;UNKNOWN;KITCHEN;P1;1;100.00",
                 "22;IN;03.12.2026;S1;KITCHEN;P1;1;100.00");
             TestHelper.WaitUntil(() => InvoicePluginFixture.Arrived("IN022"), "the good invoice of the pass");
-            Func<int> failures = () => RmsServer.Notifications.Count(n => n.StartsWith("ERROR") && n.Contains("Id=[21]") && n.Contains("UNKNOWN"));
-            TestHelper.WaitUntil(() => failures() == 1, "the notification of the failed invoice");
+            Func<string, int> failures = id => RmsServer.Notifications.Count(n => n.StartsWith("ERROR") && n.Contains("Id=[" + id + "]") && n.Contains("UNKNOWN"));
+            TestHelper.WaitUntil(() => failures("21") == 1, "the notification of the failed invoice");
             Assert.False(InvoicePluginFixture.Arrived("IN021"));
             Assert.Contains("Import failed", fixture.Protocol);
             Assert.Contains("Id=[21]", fixture.Protocol);
             Assert.Contains("<string>IN021</string>", File.ReadAllText(Path.Combine(fixture.ProtocolDirectory, "unprocessed-" + InvoicePluginFixture.Id + ".xml")));
 
-            TestHelper.RunPeriodicalProcess(fixture.Plugin);
+            // The next pass gives up on another failing invoice as the first was; a restart keeps both given up, each once.
+            TestHelper.WriteTable(Path.Combine(fixture.ImportPath, "day7"), "Invoices.db", InvoicePluginFixture.Columns, "23;IN;07.12.2026;UNKNOWN;KITCHEN;P1;1;100.00");
+            TestHelper.WaitUntil(() => failures("23") == 1, "the notification of the next failed invoice");
+            fixture.Plugin.Stop();
+            fixture.Plugin.Start();
             Thread.Sleep(12000);
-            Assert.Equal(1, failures());
+            Assert.Equal(new[] { 1, 1 }, new[] { failures("21"), failures("23") });
+            var unprocessed = File.ReadAllText(Path.Combine(fixture.ProtocolDirectory, "unprocessed-" + InvoicePluginFixture.Id + ".xml"));
+            Assert.Equal(unprocessed.IndexOf("<string>IN021</string>"), unprocessed.LastIndexOf("<string>IN021</string>"));
+        }
+
+        [Fact]
+        public void APluginStartsAgainAndBesideAnotherEachWithItsOwnProtocol()
+        {
+            fixture.WaitForFirstPass();
+            fixture.Plugin.Stop();
+            fixture.Plugin.Start();
+            TestHelper.WriteTable(Path.Combine(fixture.ImportPath, "day4"), "Invoices.db", InvoicePluginFixture.Columns, "31;IN;04.12.2026;S1;KITCHEN;P1;1;100.00");
+            TestHelper.WaitUntil(() => InvoicePluginFixture.Arrived("IN031"), "the invoice after the restart");
+
+            var otherPath = TestHelper.NewFolder();
+            TestHelper.WriteTable(Path.Combine(otherPath, "day5"), "Invoices.db", InvoicePluginFixture.Columns, "32;IN;05.12.2026;S1;KITCHEN;P1;1;100.00");
+            var otherProtocol = Path.Combine(fixture.ProtocolDirectory, "protocol-43.log");
+            File.Delete(otherProtocol);
+            var other = new ImportInvoicePlugin { ID = 43 };
+            other.LoadSettings(TestHelper.Settings("importInvoice", "importPath=\"" + otherPath + "\" storeMapping=\"KITCHEN=90\" supplierMapping=\"S1=4\""));
+            try
+            {
+                other.Start();
+                TestHelper.WaitUntil(() => InvoicePluginFixture.Arrived("IN032"), "the invoice of the second plug-in");
+                TestHelper.WriteTable(Path.Combine(fixture.ImportPath, "day6"), "Invoices.db", InvoicePluginFixture.Columns, "33;IN;06.12.2026;S1;KITCHEN;P1;1;100.00");
+                TestHelper.WaitUntil(() => InvoicePluginFixture.Arrived("IN033"), "the invoice of the first plug-in beside the second");
+            }
+            finally
+            {
+                other.Stop();
+            }
+            Assert.Contains("Imported: Id=[32]", File.ReadAllText(otherProtocol));
+            Assert.DoesNotContain("Id=[33]", File.ReadAllText(otherProtocol));
+            Assert.Contains("Imported: Id=[33]", fixture.Protocol);
+            Assert.DoesNotContain("Id=[32]", fixture.Protocol);
+            var imported = fixture.Protocol.IndexOf("Imported: Id=[31]");
+            Assert.True(imported >= 0 && imported == fixture.Protocol.LastIndexOf("Imported: Id=[31]"), fixture.Protocol);
         }
 
         [Fact]
