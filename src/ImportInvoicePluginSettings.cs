@@ -87,9 +87,9 @@ namespace Brarovo.Integration.RKeeper
             StartImportData = DateTime.Parse("01.01.2010");
 
             DateTime result;
-            var sStartImported = XmlHelper.GetAttrValue(node, StartImportDataProperty, StartImportData.ToString(@DateMask));
+            var sStartImported = XmlHelper.GetAttrValue(node, StartImportDataProperty, StartImportData.ToString(DateMask));
 
-            if (!DateTime.TryParseExact(sStartImported, @DateMask, null, DateTimeStyles.None, out result))
+            if (!DateTime.TryParseExact(sStartImported, DateMask, null, DateTimeStyles.None, out result))
             {
                 throw new BrarovoException("failed parse date: " + sStartImported);
             }
