@@ -93,7 +93,7 @@ namespace Brarovo.Integration.RKeeper
             Directory.CreateDirectory(protocolDirectory);
 
             LoadUprocessed();
-            Log.Warn("Find unprocessd: " + string.Join(",", toIgnore.Select(i => i.ToString()).ToArray()));
+            Log.Warn("Find unprocessd: " + string.Join(",", toIgnore.ToArray()));
 
             InitProtocolLog(protocolDirectory, ID);
 
@@ -237,7 +237,7 @@ namespace Brarovo.Integration.RKeeper
                             .ToList()
                             .Select(h => new { h, number = GetDocumentNumber(h) })
                             .Where(e => !rmsDocs.ContainsKey(e.number) && !toIgnore.Contains(e.number))
-                            .Select(e => (InvoiceHeader)e.h));
+                            .Select(e => e.h));
                     }
 
                     DoImportInvoces(toProcess);
