@@ -36,6 +36,11 @@ namespace Brarovo.Integration.RKeeper.Tests
             get { return File.ReadAllText(Path.Combine(ProtocolDirectory, "protocol-" + Id + ".log")); }
         }
 
+        public string Unprocessed
+        {
+            get { return File.ReadAllText(Path.Combine(ProtocolDirectory, "unprocessed-" + Id + ".xml")); }
+        }
+
         public static bool Arrived(string number, ExternalDocumentType type = ExternalDocumentType.INCOMING_INVOICE)
         {
             lock (RmsServer.Invoices)
@@ -98,7 +103,7 @@ namespace Brarovo.Integration.RKeeper.Tests
             Assert.False(InvoicePluginFixture.Arrived("IN021"));
             Assert.Contains("Import failed", fixture.Protocol);
             Assert.Contains("Id=[21]", fixture.Protocol);
-            Assert.Contains("<string>IN021</string>", File.ReadAllText(Path.Combine(fixture.ProtocolDirectory, "unprocessed-" + InvoicePluginFixture.Id + ".xml")));
+            Assert.Contains("<string>IN021</string>", fixture.Unprocessed);
 
             // The next pass gives up on another failing invoice as the first was; a restart keeps both given up, each once.
             TestHelper.WriteTable(Path.Combine(fixture.ImportPath, "day7"), "Invoices.db", InvoicePluginFixture.Columns, "23;IN;07.12.2026;UNKNOWN;KITCHEN;P1;1;100.00");
@@ -107,7 +112,7 @@ namespace Brarovo.Integration.RKeeper.Tests
             fixture.Plugin.Start();
             Thread.Sleep(12000);
             Assert.Equal(new[] { 1, 1 }, new[] { failures("21"), failures("23") });
-            var unprocessed = File.ReadAllText(Path.Combine(fixture.ProtocolDirectory, "unprocessed-" + InvoicePluginFixture.Id + ".xml"));
+            var unprocessed = fixture.Unprocessed;
             Assert.Equal(unprocessed.IndexOf("<string>IN021</string>"), unprocessed.LastIndexOf("<string>IN021</string>"));
         }
 
